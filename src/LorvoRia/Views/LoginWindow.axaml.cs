@@ -13,7 +13,7 @@ namespace LorvoRia.Views
 {
 
 
-    public class LoginWindow : Window
+    public partial class LoginWindow : Window
     {
         /// <summary>
         /// One core is shared by the login, registration and main windows.

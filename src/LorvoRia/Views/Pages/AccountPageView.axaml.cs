@@ -232,8 +232,8 @@ public partial class AccountPageView : UserControl
             // The password change is sent to the core only after the local checks pass. Here
             // result.currentPassword and result.newPassword are known to be non-null.
             var response = await _core.Auth.ChangePasswordAsync(result.currentPassword, result.newPassword);
-            bool success = response.success;
-            string message = response.message;
+            bool success = response.Success;
+            string? message = response.Error;
 
             if (!success)
             {
@@ -282,8 +282,8 @@ public partial class AccountPageView : UserControl
             // Nothing is deleted before both the typed confirmation and the password prompt have
             // been passed.
             var response = await _core.Auth.DeleteAccountAsync(password);
-            bool success = response.success;
-            string message = response.message;
+            bool success = response.Success;
+            string? message = response.Error;
 
             if (!success)
             {

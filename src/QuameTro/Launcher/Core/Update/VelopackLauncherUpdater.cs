@@ -64,7 +64,7 @@ public static class VelopackLauncherUpdater
             }
 
             await mgr.DownloadUpdatesAsync(info);
-            mgr.ApplyUpdatesAndRestart((string[]?)null);
+            mgr.ApplyUpdatesAndRestart(info.TargetFullRelease, (string[]?)null);
             return true;
         }
         catch (Exception ex) when (IsEnsureInstalledError(ex))
