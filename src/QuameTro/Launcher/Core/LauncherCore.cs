@@ -87,8 +87,12 @@ public class LauncherCore
         try
         {
             SetModpackOperation(new ModpackOperationState(true, statusText));
+            // Reports can arrive late (the file sync posts them), so none may follow the end.
             var progress = new OperationProgress(p =>
-                SetModpackOperation(new ModpackOperationState(true, statusText, new ModpackOperationProgress(p.file, p.progress))));
+            {
+                if (Volatile.Read(ref _modpackOperationRunning) == 1)
+                    SetModpackOperation(new ModpackOperationState(true, statusText, new ModpackOperationProgress(p.file, p.progress)));
+            });
 
             var result = await new ModSyncService().SyncAsync(progress, cancellationToken, mode);
             if (mode != FileSyncMode.CheckOnly && LastUpdateCheck != null)
