@@ -148,6 +148,11 @@ public sealed class DiscordIpcStandIn : IDisposable
         {
             Console.WriteLine($"[discord] connection ended ({ex.GetType().Name})");
         }
+        finally
+        {
+            // As Discord does, a presence ends with the connection of the client that set it.
+            lock (_presences) _presences.Add(new Presence(true, null, null));
+        }
     }
 
     private string HandleCommand(JsonNode? frame)
