@@ -69,8 +69,8 @@ public class MainWindowTests
         Assert.Equal("QuameTro Testserver", page.FindControl<TextBlock>("txtMotd")!.Text);
         Assert.Equal("Modpack: 1.0.0 (aktuell: 1.0.1)", page.FindControl<TextBlock>("txtModpackVersion")!.Text);
         Assert.Equal("Modpack nicht installiert", page.FindControl<TextBlock>("txtModpackInstalled")!.Text);
-        await Until(() => Discord.Presences.Skip(before).Any(p => p.Details == "Prüfe Serverstatus…")
-            && Discord.Presences[^1].Details == "Launcher geöffnet");
+        await Until(() => Discord.Presences.Skip(before).Select(p => p.Details)
+            .SkipWhile(d => d != "Prüfe Serverstatus…").Contains("Launcher geöffnet"));
 
         using (var gone = StandIns.MinecraftServerStandIn.Start(0, "weg", 1))
             s.MinecraftServerPort = gone.Port;
