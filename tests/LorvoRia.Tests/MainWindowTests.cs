@@ -59,7 +59,8 @@ public class MainWindowTests
         var core = await SignedInCoreAsync();
         if (!MainWindow.Rpc.IsRunning)
             MainWindow.Rpc.Start();
-        await Until(() => Discord.Presences.Count > 0);
+        MainWindow.Rpc.SetLauncherIdle();
+        await Until(() => Discord.Presences.LastOrDefault()?.Details == "Launcher geöffnet");
         var before = Discord.Presences.Count;
 
         var page = new DashboardPageView(core);
@@ -84,7 +85,7 @@ public class MainWindowTests
         var s = ResetSettings();
         var window = new MainWindow(await SignedInCoreAsync());
         window.Show();
-        await Until(() => Discord.Presences.Count > 0 && Discord.Presences[^1].Details == "Launcher geöffnet");
+        await Until(() => Discord.Presences.LastOrDefault()?.Details == "Launcher geöffnet");
         var page = new SettingsPage(new LauncherCore());
         var directory = s.GameDirectory;
 

@@ -100,12 +100,12 @@ public class ModpackAndPlayTests
         Assert.True(File.Exists(Local("mods/quametro-core-1.0.1.jar")));
         await Until(() => File.Exists(GameLog(s.GameDirectory)));
         Assert.Contains($"username={s.User!.Username} uuid={s.User.Uuid} server=127.0.0.1 port={Minecraft.Port} maxMemoryMb=2048", File.ReadAllText(GameLog(s.GameDirectory)));
-        await Until(() => Discord.Presences[^1].Details == "Spielt QuameTro");
+        await Until(() => Discord.Presences.LastOrDefault()?.Details == "Spielt QuameTro");
         await Assert.ThrowsAsync<InvalidOperationException>(() => core.LaunchGameAsync(rpc));
 
         await core.CloseGameIfRunningAsync();
         Assert.False(core.IsGameRunning);
-        await Until(() => Discord.Presences[^1].Details == "Launcher geöffnet");
+        await Until(() => Discord.Presences.LastOrDefault()?.Details == "Launcher geöffnet");
 
         // A changed game directory takes effect at the next start.
         s.GameDirectory += "-neu";
