@@ -152,6 +152,7 @@ public sealed class DiscordIpcStandIn : IDisposable
         {
             // As Discord does, a presence ends with the connection of the client that set it.
             lock (_presences) _presences.Add(new Presence(true, null, null));
+            Console.WriteLine("[discord] presence cleared (client gone)");
         }
     }
 
