@@ -168,7 +168,7 @@ public sealed class DiscordIpcStandIn : IDisposable
             lock (_presences) _presences.Add(presence);
             Console.WriteLine(presence.Cleared
                 ? "[discord] presence cleared"
-                : $"[discord] presence: details=\"{presence.Details}\" state=\"{presence.State}\"");
+                : $"[discord] presence: details=\"{presence.Details}\" state=\"{presence.State}\" image=\"{activity?["assets"]?["large_image"]}\" buttons={activity?["buttons"]?.AsArray().Count ?? 0}");
         }
         else
         {

@@ -2,6 +2,7 @@ using System.Net.Http.Headers;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Media;
+using Avalonia.VisualTree;
 using LorvoRia.Views;
 using LorvoRia.Views.Pages;
 using QuameTro.Launcher.Core;
@@ -142,6 +143,18 @@ public class AuthTests
         page.FindControl<Button>("btnLogout")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         Assert.Equal(2, loggedOut);
         Assert.Null(SettingsManager.Current.AuthToken);
+
+        // A password change logs out also when its message is closed by the title bar.
+        var (_, password) = await RegisterAccountAsync(core);
+        page.FindControl<Button>("btnChangePassword")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await Until(() => window.OwnedWindows.Count == 1);
+        var boxes = window.OwnedWindows[0].GetVisualDescendants().OfType<TextBox>().ToList();
+        (boxes[0].Text, boxes[1].Text, boxes[2].Text) = (password, "Neu#12345", "Neu#12345");
+        window.OwnedWindows[0].GetVisualDescendants().OfType<Button>().First(b => b.Content is TextBlock { Text: "PASSWORT ÄNDERN" })
+            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await Until(() => window.OwnedWindows is [{ Title: "Erfolg" }]);
+        window.OwnedWindows[0].Close();
+        await Until(() => loggedOut == 3);
     }
 
     [Fact]

@@ -61,6 +61,10 @@ public class ModpackAndPlayTests
         var repair = await running;
         Assert.Equal(new[] { "config/quametro-core.cfg" }, repair.UpdatedMods);
         Assert.Equal(File.ReadAllBytes(Served("config/quametro-core.cfg")), File.ReadAllBytes(Local("config/quametro-core.cfg")));
+
+        // A manifest entry never points outside the game directory.
+        Assert.Throws<IOException>(() => Local(Path.Combine(Path.GetTempPath(), "fremd.jar")));
+        Assert.Throws<IOException>(() => Local("mods/../../fremd.jar"));
     }
 
     [AvaloniaFact]

@@ -40,9 +40,9 @@ public partial class MainWindow : Window
             return;
         }
         _vm.OnLogoutRequest += () => { _closingForLogout = true; OnLogout?.Invoke(); Close(); };
+        // OnClosed raises OnRequestExit, so the exit runs once.
         _vm.OnRequestExit += () => {
             Rpc.Dispose();
-            OnRequestExit?.Invoke();
             Close();
         };
         _vm.OnRequestMinimize += () => WindowState = WindowState.Minimized;
@@ -66,9 +66,9 @@ public partial class MainWindow : Window
             return;
         }
         _vm.OnLogoutRequest += () => { _closingForLogout = true; OnLogout?.Invoke(); Close(); };
+        // OnClosed raises OnRequestExit, so the exit runs once.
         _vm.OnRequestExit += () => {
             Rpc.Dispose();
-            OnRequestExit?.Invoke();
             Close();
         };
         _vm.OnRequestMinimize += () => WindowState = WindowState.Minimized;
@@ -92,8 +92,9 @@ public partial class MainWindow : Window
     {
         base.OnClosed(e);
         SettingsManager.SettingsChanged -= OnSettingsChanged;
-        // '💡 Always kill RPC on window close
-        Rpc.Dispose();
+        _core.ForcedLogout -= Core_ForcedLogout;
+        // '💡 Kill RPC on window close, except on logout, where the login window shows it again
+        if (!_closingForLogout) Rpc.Dispose();
 
         // '💡 Single exit handler for all close scenarios via OnClosed
         if (!_closingForLogout)

@@ -207,8 +207,8 @@ public partial class AccountPageView : UserControl
             _ = _core.CloseGameIfRunningAsync();
 
             var result = await ShowChangePasswordDialogAsync(owner);
-            // The dialog's Cancel button yields all three values as null. Save always yields all
-            // three non-null.
+            // The dialog's Cancel button or closing it yields all three values as null. Save
+            // always yields all three non-null.
             if (result.currentPassword is null || result.newPassword is null || result.confirmPassword is null)
                 return;
 
@@ -246,7 +246,8 @@ public partial class AccountPageView : UserControl
             // Nach Passwortänderung Session zurücksetzen und aus dem Client ausloggen
             await _core.Auth.ResetSessionAsync();
             // The session is already reset before this message appears. ShowMessageAsync returns
-            // only after its OK button is clicked, so LogoutRequested fires after that click.
+            // only after its window is closed, by OK or the title bar, so LogoutRequested fires
+            // after that.
             await ShowMessageAsync(owner, "Erfolg", "Passwort erfolgreich geändert. Bitte melde dich erneut an.", AccountPageView.DialogType.Success);
 
             LogoutRequested?.Invoke();
@@ -354,7 +355,7 @@ public partial class AccountPageView : UserControl
     }
 
     /// <summary>
-    /// Returns (null, null, null) on Cancel. On Save it returns three non-empty strings that
+    /// Returns (null, null, null) on Cancel or close. On Save it returns three non-empty strings that
     /// already match and pass IsStrongPassword.
     /// </summary>
     private static async Task<(string? currentPassword, string? newPassword, string? confirmPassword)> ShowChangePasswordDialogAsync(Window? owner)
@@ -539,6 +540,8 @@ public partial class AccountPageView : UserControl
             tcs.TrySetResult((null, null, null));
             dialog.Close();
         };
+        // Closing by the title bar counts as Cancel.
+        dialog.Closed += (_, _) => tcs.TrySetResult((null, null, null));
 
         var icon = new Avalonia.Controls.Shapes.Path
         {
@@ -683,7 +686,7 @@ public partial class AccountPageView : UserControl
         else
             dialog.Show();
 
-        // The result comes only from the Save or Cancel handlers.
+        // The result comes from the Save or Cancel handlers, or from closing the window.
         return await tcs.Task;
     }
 
@@ -833,6 +836,7 @@ public partial class AccountPageView : UserControl
         cancel.Click += (_, _) => { tcs.TrySetResult(null); dialog.Close(); };
         // The raw text is returned without trimming, because spaces can belong to a password.
         ok.Click += (_, _) => { tcs.TrySetResult(pwd.Text); dialog.Close(); };
+        dialog.Closed += (_, _) => tcs.TrySetResult(null);
 
         if (owner != null)
             await dialog.ShowDialog(owner);
@@ -916,8 +920,8 @@ public partial class AccountPageView : UserControl
     }
 
     /// <summary>
-    /// The returned task finishes only when OK is clicked. Callers that await it do not continue
-    /// before that click.
+    /// The returned task finishes when OK is clicked or the window is closed. Callers that await it
+    /// do not continue before that.
     /// </summary>
     private static async Task ShowMessageAsync(Window? owner, string title, string message, DialogType type = DialogType.Info)
     {
@@ -1036,6 +1040,7 @@ public partial class AccountPageView : UserControl
         };
 
         btnOk.Click += (_, _) => { tcs.TrySetResult(true); dialog.Close(); };
+        dialog.Closed += (_, _) => tcs.TrySetResult(true);
 
         if (owner != null)
             await dialog.ShowDialog(owner);
@@ -1196,6 +1201,7 @@ public partial class AccountPageView : UserControl
         // Trim plus OrdinalIgnoreCase: "delete", "Delete" and " DELETE " all match "DELETE". A
         // null Text never matches.
         ok.Click += (_, _) => { tcs.TrySetResult(string.Equals(input.Text?.Trim(), requiredText, StringComparison.OrdinalIgnoreCase)); dialog.Close(); };
+        dialog.Closed += (_, _) => tcs.TrySetResult(false);
 
         if (owner != null)
             await dialog.ShowDialog(owner);

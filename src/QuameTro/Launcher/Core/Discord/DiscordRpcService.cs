@@ -132,9 +132,6 @@ public sealed class DiscordRpcService : IDisposable
         if (_client == null)
             return;
 
-        presence.Assets = null;
-        presence.Buttons = null;
-
         try
         {
             _client.SetPresence(presence);

@@ -46,17 +46,27 @@ public class LauncherPaths
         manifestPath = manifestPath.Replace("\\", "/");
 
         if (manifestPath.StartsWith("mods/", StringComparison.OrdinalIgnoreCase))
-            return Path.Combine(ModsDir, manifestPath["mods/".Length..]);
+            return KeepInsideRoot(Path.Combine(ModsDir, manifestPath["mods/".Length..]), manifestPath);
 
         if (manifestPath.StartsWith("config/", StringComparison.OrdinalIgnoreCase))
-            return Path.Combine(ConfigDir, manifestPath["config/".Length..]);
+            return KeepInsideRoot(Path.Combine(ConfigDir, manifestPath["config/".Length..]), manifestPath);
 
         if (manifestPath.StartsWith("minecraft/", StringComparison.OrdinalIgnoreCase))
-            return Path.Combine(MinecraftRootFilesDir, manifestPath["minecraft/".Length..]);
+            return KeepInsideRoot(Path.Combine(MinecraftRootFilesDir, manifestPath["minecraft/".Length..]), manifestPath);
 
         if (!manifestPath.Contains("/"))
-            return Path.Combine(MinecraftRootFilesDir, manifestPath);
+            return KeepInsideRoot(Path.Combine(MinecraftRootFilesDir, manifestPath), manifestPath);
 
-        return Path.Combine(MinecraftRoot, manifestPath);
+        return KeepInsideRoot(Path.Combine(MinecraftRoot, manifestPath), manifestPath);
+    }
+
+    // A manifest entry may only point at files inside the game dir.
+    private string KeepInsideRoot(string localPath, string manifestPath)
+    {
+        var root = Path.TrimEndingDirectorySeparator(Path.GetFullPath(MinecraftRoot)) + Path.DirectorySeparatorChar;
+        var full = Path.GetFullPath(localPath);
+        if (!full.StartsWith(root, OperatingSystem.IsWindows() ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal))
+            throw new IOException($"Invalid manifest path: {manifestPath}");
+        return localPath;
     }
 }

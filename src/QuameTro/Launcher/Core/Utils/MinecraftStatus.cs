@@ -40,10 +40,10 @@ public static class MinecraftStatus
             // string, port, then next state 1 to ask for status.
             WriteVarInt(writer, 0x00);
             WriteVarInt(writer, 340);
-            // The prefix counts chars, so it equals the UTF-8 byte count only for ASCII host
-            // names.
-            WriteVarInt(writer, host.Length);
-            writer.Write(System.Text.Encoding.UTF8.GetBytes(host));
+            // The prefix counts the host name's UTF-8 bytes.
+            var hostBytes = System.Text.Encoding.UTF8.GetBytes(host);
+            WriteVarInt(writer, hostBytes.Length);
+            writer.Write(hostBytes);
             writer.Write((ushort)port);
             WriteVarInt(writer, 0x01);
             WritePacket(stream, handshake.ToArray());

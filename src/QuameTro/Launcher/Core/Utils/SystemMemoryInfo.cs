@@ -111,7 +111,7 @@ public static class SystemMemoryInfo
             }
 
             var query = "SELECT Speed FROM Win32_PhysicalMemory";
-            var searcher = constructor.Invoke(new object[] { query });
+            using var searcher = (IDisposable)constructor.Invoke(new object[] { query });
 
             var getMethod = searcherType.GetMethod("Get");
             if (getMethod == null)
@@ -119,7 +119,7 @@ public static class SystemMemoryInfo
                 return null;
             }
 
-            var results = getMethod.Invoke(searcher, Array.Empty<object>());
+            using var results = getMethod.Invoke(searcher, Array.Empty<object>()) as IDisposable;
             if (results == null)
             {
                 return null;
