@@ -355,8 +355,8 @@ public partial class AccountPageView : UserControl
     }
 
     /// <summary>
-    /// Returns (null, null, null) on Cancel or close. On Save it returns three non-empty strings that
-    /// already match and pass IsStrongPassword.
+    /// Returns (null, null, null) on Cancel or close. On Save it returns three non-empty strings
+    /// that already match and pass IsStrongPassword.
     /// </summary>
     private static async Task<(string? currentPassword, string? newPassword, string? confirmPassword)> ShowChangePasswordDialogAsync(Window? owner)
     {
