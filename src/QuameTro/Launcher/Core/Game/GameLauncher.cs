@@ -42,7 +42,7 @@ namespace QuameTro.Launcher.Core.Game
 
 
             // Server-Check via TCP
-            if (!CheckServerReachable(settings.MinecraftServerIp, (int)settings.MinecraftServerPort))
+            if (!CheckServerReachable(settings.MinecraftServerIp, settings.MinecraftServerPort))
             {
                 Logger.Log("Server ist vor Spielstart nicht erreichbar.");
                 throw new Exception("Der Minecraft-Server ist aktuell nicht erreichbar.");

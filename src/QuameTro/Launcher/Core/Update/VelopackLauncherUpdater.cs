@@ -64,7 +64,7 @@ public static class VelopackLauncherUpdater
             }
 
             await mgr.DownloadUpdatesAsync(info);
-            mgr.ApplyUpdatesAndRestart(info.TargetFullRelease, (string[]?)null);
+            mgr.ApplyUpdatesAndRestart(info.TargetFullRelease);
             return true;
         }
         catch (Exception ex) when (IsEnsureInstalledError(ex))
