@@ -216,13 +216,13 @@ public partial class AccountPageView : UserControl
             // only fire if that handler changes.
             if (result.newPassword != result.confirmPassword)
             {
-                await ShowMessageAsync(owner, "Fehler", "Die Passwörter stimmen nicht überein.", AccountPageView.DialogType.Error);
+                await ShowMessageAsync(owner, "Fehler", "Die Passwörter stimmen nicht überein.", DialogType.Error);
                 return;
             }
 
             if (!IsStrongPassword(result.newPassword))
             {
-                await ShowMessageAsync(owner, "Fehler", "Passwort ungültig. Anforderungen: mindestens 8 Zeichen, Groß-/Kleinbuchstaben, Zahl und Sonderzeichen.", AccountPageView.DialogType.Error);
+                await ShowMessageAsync(owner, "Fehler", "Passwort ungültig. Anforderungen: mindestens 8 Zeichen, Groß-/Kleinbuchstaben, Zahl und Sonderzeichen.", DialogType.Error);
                 return;
             }
 
@@ -231,15 +231,13 @@ public partial class AccountPageView : UserControl
 
             // The password change is sent to the core only after the local checks pass. Here
             // result.currentPassword and result.newPassword are known to be non-null.
-            var response = await _core.Auth.ChangePasswordAsync(result.currentPassword, result.newPassword);
-            bool success = response.Success;
-            string? message = response.Error;
+            var (success, message) = await _core.Auth.ChangePasswordAsync(result.currentPassword, result.newPassword);
 
             if (!success)
             {
                 // The server message may be null. The fixed fallback text keeps the dialog from
                 // showing an empty line.
-                await ShowMessageAsync(owner, "Fehler", message ?? "Passwortänderung fehlgeschlagen.", AccountPageView.DialogType.Error);
+                await ShowMessageAsync(owner, "Fehler", message ?? "Passwortänderung fehlgeschlagen.", DialogType.Error);
                 return;
             }
 
@@ -248,7 +246,7 @@ public partial class AccountPageView : UserControl
             // The session is already reset before this message appears. ShowMessageAsync returns
             // only after its window is closed, by OK or the title bar, so LogoutRequested fires
             // after that.
-            await ShowMessageAsync(owner, "Erfolg", "Passwort erfolgreich geändert. Bitte melde dich erneut an.", AccountPageView.DialogType.Success);
+            await ShowMessageAsync(owner, "Erfolg", "Passwort erfolgreich geändert. Bitte melde dich erneut an.", DialogType.Success);
 
             LogoutRequested?.Invoke();
         }
@@ -282,20 +280,18 @@ public partial class AccountPageView : UserControl
 
             // Nothing is deleted before both the typed confirmation and the password prompt have
             // been passed.
-            var response = await _core.Auth.DeleteAccountAsync(password);
-            bool success = response.Success;
-            string? message = response.Error;
+            var (success, message) = await _core.Auth.DeleteAccountAsync(password);
 
             if (!success)
             {
                 // A failed deletion leaves the session untouched, and the user stays signed in.
-                await ShowMessageAsync(owner, "Fehler", message ?? "Account-Löschung fehlgeschlagen.", AccountPageView.DialogType.Error);
+                await ShowMessageAsync(owner, "Fehler", message ?? "Account-Löschung fehlgeschlagen.", DialogType.Error);
                 return;
             }
 
             // Nach erfolgreicher Löschung auch die Session zurücksetzen
             await _core.Auth.ResetSessionAsync();
-            await ShowMessageAsync(owner, "Account gelöscht", "Dein Account wurde erfolgreich gelöscht.", AccountPageView.DialogType.Success);
+            await ShowMessageAsync(owner, "Account gelöscht", "Dein Account wurde erfolgreich gelöscht.", DialogType.Success);
 
             LogoutRequested?.Invoke();
         }

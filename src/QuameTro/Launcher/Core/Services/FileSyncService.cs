@@ -69,15 +69,13 @@ public class FileSyncService
 
             if (shouldDownload)
             {
-                var fileNameForProgress = file.Path;
                 IProgress<double>? fileProgress = null;
 
                 if (progress != null)
                 {
                     fileProgress = new Progress<double>(p =>
                     {
-                        progress.Report((fileNameForProgress, p 
-));
+                        progress.Report((file.Path, p));
                     });
                 }
 

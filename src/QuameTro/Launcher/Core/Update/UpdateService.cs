@@ -3,8 +3,8 @@ using System.Reflection;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using QuameTro.Launcher.Core.Api;
+using QuameTro.Launcher.Core.Models;
 using QuameTro.Launcher.Core.Settings;
-using QuameTro.Launcher.Core.Update;
 using QuameTro.Launcher.Core.Utils;
 
 namespace QuameTro.Launcher.Core.Update;
@@ -16,7 +16,7 @@ public class UpdateService
     /// <summary>
     /// Last successfully parsed update response, provided by the remote API.
     /// </summary>
-    public Models.VersionInfoData? LastVersionInfo { get; private set; }
+    public VersionInfoData? LastVersionInfo { get; private set; }
 
     /// <summary>
     /// Prüft, ob Launcher oder Modpack aktualisiert werden sollten.
@@ -44,23 +44,23 @@ public class UpdateService
         {
             localLauncher = versionOverride.Trim();
             localLauncherForLog = NormalizeToThreePartVersion(localLauncher);
-            QuameTro.Launcher.Core.Utils.Logger.Log(
+            Logger.Log(
                 $"Launcher version override active: {localLauncherForLog}");
         }
 
         var localModpack = s.ModpackVersion ?? "0.0.0";
 
-        QuameTro.Launcher.Core.Utils.Logger.Log(
+        Logger.Log(
             $"Starte Version-Check (Launcher={localLauncherForLog}, Modpack={localModpack})...");
 
-        Core.Models.ApiResult<Core.Models.VersionInfoData> response;
+        ApiResult<VersionInfoData> response;
         try
         {
             response = await _api.GetVersionInfoAsync(localLauncher, localModpack);
         }
         catch (Exception ex)
         {
-            QuameTro.Launcher.Core.Utils.Logger.Log(
+            Logger.Log(
                 $"Version-Check Fehler (HTTP/API): {ex.Message}");
             throw new Exception("Die Version-API ist derzeit nicht erreichbar.", ex);
         }
@@ -81,7 +81,7 @@ public class UpdateService
             ChangelogUrl = data.ChangelogUrl
         };
 
-        QuameTro.Launcher.Core.Utils.Logger.Log(
+        Logger.Log(
             $"Version-Check Ergebnis: " +
             $"Launcher {localLauncherForLog} -> {data.LauncherVersion} (avail={result.LauncherUpdateAvailable}, required={result.LauncherUpdateRequired}), " +
             $"Modpack {localModpack} -> {data.ModpackVersion} (avail={result.ModpackUpdateAvailable}), " +

@@ -74,12 +74,12 @@ public static class VelopackLauncherUpdater
             // What to do to test Velopack: run the *installed* build (from your built installer Setup.exe)
             // and then trigger an update; or set OBL_ALLOW_SELFUPDATE_WHEN_NOT_INSTALLED=1 to make it
             // try the update even if the app isn't installed.
-            QuameTro.Launcher.Core.Utils.Logger.Log("Velopack update skipped: app is not installed (Velopack requires an installed app). To test self-update, run the installed build (Setup/Installer) and then trigger an update. Optional: set OBL_ALLOW_FEED_PROBE=1 to only verify feed reachability in dev runs.");
+            Logger.Log("Velopack update skipped: app is not installed (Velopack requires an installed app). To test self-update, run the installed build (Setup/Installer) and then trigger an update. Optional: set OBL_ALLOW_FEED_PROBE=1 to only verify feed reachability in dev runs.");
             return false;
         }
         catch (Exception ex)
         {
-            QuameTro.Launcher.Core.Utils.Logger.Log("Velopack update failed: " + ex);
+            Logger.Log("Velopack update failed: " + ex);
 
             // If we got a 404, probe the feed and log which metadata files are reachable.
             try
@@ -127,7 +127,7 @@ public static class VelopackLauncherUpdater
                 var url = feedUrl + file;
                 using var resp = await http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead);
 
-                QuameTro.Launcher.Core.Utils.Logger.Log($"Velopack feed probe: {resp.StatusCode} {url}");
+                Logger.Log($"Velopack feed probe: {resp.StatusCode} {url}");
 
                 if (resp.StatusCode == System.Net.HttpStatusCode.OK)
                 {
@@ -137,7 +137,7 @@ public static class VelopackLauncherUpdater
         }
         catch (Exception ex)
         {
-            QuameTro.Launcher.Core.Utils.Logger.Log("Velopack feed probe failed: " + ex.Message);
+            Logger.Log("Velopack feed probe failed: " + ex.Message);
         }
     }
 
