@@ -19,12 +19,12 @@ public partial class MainWindow : Window
     /// </summary>
     private bool _closingForLogout;
 
-    // '💡 Static Rpc tunnel
+    // 💡 Static Rpc tunnel
     public static DiscordRpcService Rpc => LoginView.Rpc;
     public event Action? OnLogout;
     public event Action? OnRequestExit;
 
-    // '💡  Constructor with new Core
+    // 💡  Constructor with new Core
     public MainWindow()
     {
         InitializeComponent();
@@ -47,12 +47,12 @@ public partial class MainWindow : Window
         };
         _vm.OnRequestMinimize += () => WindowState = WindowState.Minimized;
         ApplyDiscordRpcSetting();
-        // '💡 Setting-Live-Update
+        // 💡 Setting-Live-Update
         SettingsManager.SettingsChanged += OnSettingsChanged;
         _core.ForcedLogout += Core_ForcedLogout;
     }
 
-    // '💡  Constructor with an existing Core 
+    // 💡  Constructor with an existing Core 
     public MainWindow(LauncherCore core)
     {
         InitializeComponent();
@@ -73,7 +73,7 @@ public partial class MainWindow : Window
         };
         _vm.OnRequestMinimize += () => WindowState = WindowState.Minimized;
         ApplyDiscordRpcSetting();
-        // '💡 Setting-Live-Update
+        // 💡 Setting-Live-Update
         SettingsManager.SettingsChanged += OnSettingsChanged;
         _core.ForcedLogout += Core_ForcedLogout;
     }
@@ -93,10 +93,10 @@ public partial class MainWindow : Window
         base.OnClosed(e);
         SettingsManager.SettingsChanged -= OnSettingsChanged;
         _core.ForcedLogout -= Core_ForcedLogout;
-        // '💡 Kill RPC on window close, except on logout, where the login window shows it again
+        // 💡 Kill RPC on window close, except on logout, where the login window shows it again
         if (!_closingForLogout) Rpc.Dispose();
 
-        // '💡 Single exit handler for all close scenarios via OnClosed
+        // 💡 Single exit handler for all close scenarios via OnClosed
         if (!_closingForLogout)
         {
             // Handler exceptions are swallowed so they cannot escape window closing.
@@ -120,7 +120,7 @@ public partial class MainWindow : Window
         }
         // Starts only when not running, so repeated settings changes never start it twice.
         if (!Rpc.IsRunning) Rpc.Start();
-        // '💡 Always show launcher idle presence if Rpc is enabled
+        // 💡 Always show launcher idle presence if Rpc is enabled
         Rpc.SetLauncherIdle();
     }
 
@@ -131,7 +131,7 @@ public partial class MainWindow : Window
 
     private void RedirectToLogin()
     {
-        // '💡 Show login and close MainWindow
+        // 💡 Show login and close MainWindow
         try { new LoginWindow().Show(); } catch { }
         Close();
     }

@@ -6,7 +6,7 @@ namespace QuameTro.Launcher.Core.Discord;
 
 /// <summary>
 /// Wrapper für Discord Rich Presence (Launcher + Ingame)
-/// Variante A: Start-Zeit bleibt konstant fuer die gesamte Launcher-Session
+/// Start-Zeit bleibt konstant fuer die gesamte Launcher-Session
 /// </summary>
 public sealed class DiscordRpcService : IDisposable
 {

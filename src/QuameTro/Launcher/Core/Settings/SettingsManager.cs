@@ -79,7 +79,7 @@ public static class SettingsManager
             }
             catch (Exception ex)
             {
-                Logger.Log($"Fehler beim Laden der Settings: {ex.Message}. Setze Auth zur�ck.");
+                Logger.Log($"Fehler beim Laden der Settings: {ex.Message}. Setze Auth zurück.");
                 if (_settings == null) _settings = new LauncherSettings();
                 _settings.AuthToken = null;
                 _settings.User = null;
